@@ -1,4 +1,9 @@
 using System;
+using System.Reflection;
+
+[assembly: AssemblyVersion( Autodesk.Aec.AssemblyInformation.Version )]
+[assembly: AssemblyFileVersion( Autodesk.Aec.AssemblyInformation.Version )]
+[assembly: AssemblyCopyright( Autodesk.Aec.AssemblyInformation.Copyright )]
 
 namespace Autodesk.Aec
 {
