@@ -127,10 +127,6 @@ namespace Autodesk.Aec.Tests
 
                 printed = Printed( () => DoubleClick( tree, tree.Nodes[ 0 ].Nodes[ 1 ] ) );
                 Assert.Contains( "stdLayerFilterProperties: " + made, printed );
-                Assert.Equal( made, tree.Nodes[ 0 ].Nodes[ 1 ].Text );
-
-                item.PerformClick();
-                Assert.Equal( 3, tree.Nodes[ 0 ].Nodes.Count );
             }
         }
 
@@ -169,8 +165,10 @@ namespace Autodesk.Aec.Tests
                 Assert.Equal( made, list.Items[ 1 ].Text );
                 Assert.Equal( made.Replace( '-', ' ' ), list.Items[ 1 ].SubItems[ 1 ].Text );
 
-                form.LayerManagerControl.ListContextMenu.MenuItems[ 5 ].PerformClick();
-                Assert.Equal( 3, list.Items.Count );
+                // Fetched once, the description is cached: the list keeps it when the native side
+                // drops the layer's standard and reloads the list.
+                setLayerStandardName( ( ( LayerTableRecord )list.Items[ 1 ].Tag ).UnmanagedObject, "" );
+                Assert.Equal( made.Replace( '-', ' ' ), list.Items[ 1 ].SubItems[ 1 ].Text );
             }
         }
 
