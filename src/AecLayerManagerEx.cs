@@ -333,11 +333,11 @@ namespace Autodesk.Aec
             menu_item_save.Click +=
                 new System.EventHandler( this.saveFilterGroups_Click );
             menu_item_save.Visible = false;
-            menu_item_save.Text = LayerManagerStrings.GetString( "strSaveFilterGroups" );
+            menu_item_save.Text = LayerManagerStrings.GetString( "strSaveFilterGroupsMenu" );
             s_MainForm_.LayerManagerControl.TreeContextMenu.MenuItems.Add( m++, menu_item_save );
             ToolBarButton tb_button_save = new ToolBarButton();
             tb_button_save.ImageIndex = toolbarImageStripLength +5;
-            tb_button_save.ToolTipText = LayerManagerStrings.GetString( "strSaveFilterGroupsMenu" );
+            tb_button_save.ToolTipText = LayerManagerStrings.GetString( "strSaveFilterGroups" );
             tb_button_save.Update += new UpdateUIHandler( this.saveFilterGroups_Update );
             tb_button_save.Tag = menu_item_save;
             s_MainForm_.LayerManagerControl.TreeToolBar.Buttons.Insert( n++, tb_button_save );
@@ -497,7 +497,7 @@ namespace Autodesk.Aec
             if( count1 == 0 )
                 return;
 
-            for( int i = 0; i <= count1; i++ )
+            for( int i = 0; i < count1; i++ )
             {
                 string s1;
                 int tempI = 0;

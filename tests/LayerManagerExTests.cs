@@ -37,13 +37,13 @@ namespace Autodesk.Aec.Tests
                 ToolBarButton[] tree = control.TreeToolBar.Buttons.Cast<ToolBarButton>().ToArray();
 
                 Assert.Equal( new[] { "Layer standards", "Layer key styles", "Layer key overrides", "Load filter groups",
-                    "Save Filter Groups...", "", "", "New standard filter", "New Property Filter", "New Group Filter" },
+                    "Save filter groups", "", "", "New standard filter", "New Property Filter", "New Group Filter" },
                     tree.Select( b => b.ToolTipText ) );
                 // The host's own five images come first, then the strip's.
                 Assert.Equal( new[] { 5, 6, 7, 9, 10, -1, -1, 11, 0, 1 }, tree.Select( b => b.ImageIndex ) );
                 Assert.Equal( 2, tree.Count( b => b.Style == ToolBarButtonStyle.Separator ) );
                 Assert.Equal( new[] { "Layer Standards...", "Layer Key Styles...", "Layer Key Overrides...",
-                    "Load Filter Groups...", "Save filter groups", "New Standard Filter..." },
+                    "Load Filter Groups...", "Save Filter Groups...", "New Standard Filter..." },
                     new[] { 5, 6, 7, 8, 9, 12 }.Select( i => control.TreeContextMenu.MenuItems[ i ].Text ) );
                 Assert.Equal( new[] { false, false, false, false, false, true },
                     new[] { 5, 6, 7, 8, 9, 12 }.Select( i => control.TreeContextMenu.MenuItems[ i ].Visible ) );
@@ -185,7 +185,8 @@ namespace Autodesk.Aec.Tests
                 Assert.False( change.Enabled );
 
                 list.Items[ 1 ].Focused = true;
-                change.PerformSelect();
+                // Only the standards that exist are asked for by index.
+                Assert.Equal( "", Printed( change.PerformSelect ) );
                 Assert.Equal( new[] { "AIA", "BS1192" }, change.MenuItems.Cast<MenuItem>().Select( i => i.Text ) );
                 Assert.True( change.MenuItems.Cast<MenuItem>().All( i => !i.Enabled && !i.Checked ) );
 

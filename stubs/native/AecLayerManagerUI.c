@@ -127,7 +127,10 @@ int getNumberOfLayerStandards( void )
 
 uint16_t* getLayerStandardName( int index )
 {
-    return index >= 0 && index < STANDARDS ? bstr( standards[index].name ) : NULL;
+    if( index >= 0 && index < STANDARDS )
+        return bstr( standards[index].name );
+    SAY( "getLayerStandardName: no standard at index %d", index );
+    return NULL;
 }
 
 void setLayerStandardName( void* layer, const uint16_t* standardName )
