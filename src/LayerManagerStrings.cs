@@ -1,5 +1,4 @@
 using System.Resources;
-using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.Aec
 {
@@ -14,7 +13,7 @@ namespace Autodesk.Aec
 			// last assignment wins.
 			if ( rm_ == null )
 			{
-                rm_ = new LenientResourceManager(typeof(LayerManagerStrings));
+                rm_ = new ResourceManager(typeof(LayerManagerStrings));
 			}
 			return rm_.GetString( name );
 		}

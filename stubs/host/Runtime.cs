@@ -1,7 +1,6 @@
 // Stand-in for the host CAD program's managed runtime API: only the members the extension uses.
 using System;
 using System.Collections.Generic;
-using System.Resources;
 using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.LayerManager;
@@ -25,13 +24,6 @@ namespace Autodesk.AutoCAD.Runtime
     public static class SystemObjects
     {
         public static readonly DynamicLinker DynamicLinker = new DynamicLinker();
-    }
-
-    public class LenientResourceManager : ResourceManager
-    {
-        public LenientResourceManager( Type type ) : base( type )
-        {
-        }
     }
 
     /// <summary>
