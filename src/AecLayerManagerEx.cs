@@ -213,10 +213,10 @@ namespace Autodesk.Aec
 
             if( s_MainForm_ != null )
             {
-                LayerFilter layer =
+                LayerFilter newFilter =
                     ( LayerFilter ) RXObject.Create( filter, true );
 
-                s_MainForm_.LayerManagerControl.LayerViewManager.AddFilter( layer );
+                s_MainForm_.LayerManagerControl.LayerViewManager.AddFilter( newFilter );
             }
         }
 
@@ -246,7 +246,7 @@ namespace Autodesk.Aec
             // The form is copied to a static field so the static callbacks the native module
             // invokes can reach it. Until the form loads, those callbacks do nothing or return
             // IntPtr.Zero.
-            s_MainForm_ = ( MainForm )mainForm_;
+            s_MainForm_ = mainForm_;
 
             int n = 0;          //toolbar buttons index
             // Context menu entries are inserted from position 5, and toolbar buttons from position
@@ -476,51 +476,47 @@ namespace Autodesk.Aec
             if( layer == null )
                 return;
 
-            IntPtr p1 = getStandardNameOfLayer( layer.UnmanagedObject );
+            IntPtr currentStandardPtr = getStandardNameOfLayer( layer.UnmanagedObject );
 
-            if( p1 == IntPtr.Zero )
+            if( currentStandardPtr == IntPtr.Zero )
                 return;
 
-            string cs1 = Marshal.PtrToStringBSTR( p1 );
+            string currentStandard = Marshal.PtrToStringBSTR( currentStandardPtr );
             // The native BSTR is freed right after it is copied into a managed string.
-            Marshal.FreeBSTR( p1 );
+            Marshal.FreeBSTR( currentStandardPtr );
             bool hasStandard = false;
 
             // An empty standard name means the layer has no standard assigned, so no entry gets a
             // check mark.
-            if( cs1.Length != 0 )
+            if( currentStandard.Length != 0 )
                 hasStandard = true;
 
-            int count1 = getNumberOfLayerStandards();
+            int standardCount = getNumberOfLayerStandards();
 
             // With no standards there is nothing to list, and the submenu stays empty.
-            if( count1 == 0 )
+            if( standardCount == 0 )
                 return;
 
-            for( int i = 0; i < count1; i++ )
+            for( int i = 0; i < standardCount; i++ )
             {
-                string s1;
-                int tempI = 0;
+                IntPtr standardNamePtr = getLayerStandardName( i );
 
-                tempI = i;
-                IntPtr p = getLayerStandardName( tempI );
-
-                if( p == IntPtr.Zero )
+                if( standardNamePtr == IntPtr.Zero )
                     return;
 
-                s1 = Marshal.PtrToStringBSTR( p );
-                MenuItem tempItem = new MenuItem();
+                string standardName = Marshal.PtrToStringBSTR( standardNamePtr );
+                MenuItem standardItem = new MenuItem();
 
                 // Only the entry whose name equals the layer's current standard is checked, and
                 // only when that name is not empty.
-                if( s1.Equals( cs1 ) )
+                if( standardName.Equals( currentStandard ) )
                 {
                     if( hasStandard == true )
-                        tempItem.Checked = true;
+                        standardItem.Checked = true;
                 }
 
                 IntPtr selectedStandardName =
-                    Marshal.StringToBSTR( s1 );
+                    Marshal.StringToBSTR( standardName );
                 // The entry is enabled only when the native check returns exactly 1. Any other
                 // value disables it.
                 int result = isLayerNameStandard( layer.UnmanagedObject,
@@ -529,17 +525,17 @@ namespace Autodesk.Aec
                 Marshal.FreeBSTR( selectedStandardName );
 
                 if( result != 1 )
-                    tempItem.Enabled = false;
+                    standardItem.Enabled = false;
                 else
-                    tempItem.Enabled = true;
+                    standardItem.Enabled = true;
 
-                tempItem.Text = s1;
-                tempItem.Click +=
+                standardItem.Text = standardName;
+                standardItem.Click +=
                     new System.EventHandler( this.createLayerStandardList_Click );
-                ( ( MenuItem )sender ).MenuItems.Add( tempItem );
-                // The name BSTR is freed only after its text has been copied into s1 and used for
-                // the item.
-                Marshal.FreeBSTR( p );
+                ( ( MenuItem )sender ).MenuItems.Add( standardItem );
+                // The name BSTR is freed only after its text has been copied into standardName and
+                // used for the item.
+                Marshal.FreeBSTR( standardNamePtr );
             }
         }
 
